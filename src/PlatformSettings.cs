@@ -36,3 +36,10 @@ public class PlatformSpearSettings
     /// </summary>
     public bool teleportToOrigin = true;
 }
+
+/// <summary>How a platform fires its spear on its own; None starts no pattern.</summary>
+public enum PlatformSpearPattern
+{
+    None,
+    Repeating
+}
