@@ -32,7 +32,7 @@ public sealed class S_PetFeedMiniGame : MonoBehaviour
         public Vector3 Rest => root.parent != null ? root.parent.TransformPoint(restLocal) : restLocal;
     }
 
-    [SerializeField] private string miniGameId = "feed-pet";
+    [SerializeField] private string miniGameId = "";
 
     [Header("References (automatic when empty)")]
     [SerializeField] private PetController petController;
