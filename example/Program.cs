@@ -114,7 +114,8 @@ public static class Program
 
     /// <summary>
     /// The editor's inspector: sets a serialized field (a dotted path reaches into nested settings)
-    /// or a component's enabled flag on the named object. Colours and vectors are written "r,g,b".
+    /// or a component's enabled flag on the named object; the path may start with the component's
+    /// type name. Colours and vectors are written "r,g,b".
     /// </summary>
     public static string SetMember(string objectName, string path, string value)
     {
@@ -123,7 +124,9 @@ public static class Program
             {
                 object target = component;
                 string[] parts = path.Split('.');
-                for (int i = 0; target != null; i++)
+                // A path may start with the component's type name, e.g. S_Platform.enabled.
+                int first = parts.Length > 1 && parts[0] == component.GetType().Name ? 1 : 0;
+                for (int i = first; target != null; i++)
                 {
                     Type type = target.GetType();
                     FieldInfo field = null; PropertyInfo property = null;
@@ -136,7 +139,7 @@ public static class Program
                     if (i < parts.Length - 1) { target = field?.GetValue(target); continue; }
                     object converted = Convert(field != null ? field.FieldType : property.PropertyType, value);
                     if (field != null) field.SetValue(target, converted); else property.SetValue(target, converted);
-                    return $"{objectName}/{component.GetType().Name}.{path} = {value}";
+                    return $"{objectName}/{component.GetType().Name}.{string.Join(".", parts.Skip(first))} = {value}";
                 }
             }
         return $"No field '{path}' on '{objectName}'";
