@@ -13,7 +13,6 @@ namespace UnityEngine
         [NonSerialized] private float clock;
 
         public bool isPlaying => playing && !paused;
-        public float time { get => clock; set => clock = Mathf.Max(0f, value); }
 
         public void Play()
         {
@@ -39,16 +38,13 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object, IResourceFile
     {
-        private int sampleFrames, channelCount = 1, rate = 44100;
-        public int samples => sampleFrames;
-        public int channels => channelCount;
-        public int frequency => rate;
+        private int sampleFrames, rate = 44100;
         public float length => rate > 0 ? (float)sampleFrames / rate : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, sampleFrames = lengthSamples, channelCount = channels, rate = frequency };
+            new AudioClip { name = name, sampleFrames = lengthSamples, rate = frequency };
 
-        // Reads a .wav file's header: channels and rate from "fmt ", the sample count from "data".
+        // Reads a .wav file's header: rate and frame size from "fmt ", the sample count from "data".
         bool IResourceFile.LoadFile(string path)
         {
             if (!string.Equals(Path.GetExtension(path), ".wav", StringComparison.OrdinalIgnoreCase)) return false;
@@ -61,7 +57,6 @@ namespace UnityEngine
                 int size = BitConverter.ToInt32(b, at + 4);
                 if (id == "fmt " && size >= 16 && at + 24 <= b.Length)
                 {
-                    channelCount = BitConverter.ToUInt16(b, at + 10);
                     rate = BitConverter.ToInt32(b, at + 12);
                     blockAlign = BitConverter.ToUInt16(b, at + 20);
                 }

@@ -10,23 +10,20 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum LogType { Error, Warning = 2, Exception = 4 }
+    public enum CursorLockMode { None, Locked }
 
     /// <summary>Lets a stand-in type read itself from a file of the build's Resources folder.</summary>
     internal interface IResourceFile { bool LoadFile(string path); }
 
     public partial class Object
     {
-        [NonSerialized] private static int nextId;
-        [NonSerialized] private readonly int instanceId = ++nextId;
         [NonSerialized] internal bool destroyed;
         [NonSerialized] private string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -49,16 +46,8 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = (T)Clone(original, null, false);
-            Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            t?.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -76,7 +65,7 @@ namespace UnityEngine
 
         // ---- Instantiate: copies like the engine's serializer ----
 
-        private static Object Clone(Object original, Transform parent, bool worldPositionStays)
+        private static Object Clone(Object original, Transform parent)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             if (!(original is GameObject) && !(original is Component))
@@ -94,7 +83,7 @@ namespace UnityEngine
             foreach (var pair in map)
                 if (pair.Key is Component from && !(from is Transform)) CopyFields(from, pair.Value, map);
             Transform rt = root.transform;
-            if (parent != null) rt.SetParentSilently(parent, worldPositionStays);
+            if (parent != null) rt.SetParentSilently(parent, false);
             else { rt.localPosition = source.transform.position; rt.localRotation = source.transform.rotation; }
             if (root.activeInHierarchy) GameObject.Activate(root);
             return map[original];
@@ -177,9 +166,7 @@ namespace UnityEngine
         public int layer;
         public bool isStatic;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] types) : this(name, true) { foreach (Type t in types) AddComponent(t); }
         internal GameObject(string name, bool active)
         {
             this.name = name;
@@ -189,7 +176,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => activeField;
         public bool activeInHierarchy => activeField && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -295,7 +281,18 @@ namespace UnityEngine
             found.AddRange(go.GetComponents<T>());
             foreach (Transform child in go.transform.children) CollectChildren(child.gameObject, includeInactive, found);
         }
+    }
 
+    public partial class Component : Object
+    {
+        [NonSerialized] internal GameObject owner;
+        public GameObject gameObject => owner;
+        public Transform transform => owner.transform;
+        public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
+        public T GetComponent<T>() => owner.GetComponent<T>();
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -306,28 +303,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
-        }
-    }
-
-    public partial class Component : Object
-    {
-        [NonSerialized] internal GameObject owner;
-        public GameObject gameObject => owner;
-        public Transform transform => owner.transform;
-        public override string name { get => owner != null ? owner.name : base.name; set { if (owner != null) owner.name = value; else base.name = value; } }
-        public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component
@@ -373,13 +348,11 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => EngineHost.StopCoroutines(this);
     }
 
     public partial class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public class YieldInstruction { }
@@ -436,7 +409,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static double unscaledTimeAsDouble { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static partial class Application
@@ -450,7 +422,6 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static void Log(object message, Object context = null) => Write(LogType.Log, message);
         public static void LogWarning(object message, Object context = null) => Write(LogType.Warning, message);
         public static void LogError(object message, Object context = null) => Write(LogType.Error, message);
         public static void LogException(Exception exception, Object context = null) => Write(LogType.Exception, exception);
@@ -458,7 +429,7 @@ namespace UnityEngine
         private static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            Console.WriteLine(type == LogType.Log ? text : $"[{type}] {text}");
+            Console.WriteLine($"[{type}] {text}");
             Application.Report(text, type);
         }
     }
@@ -469,19 +440,18 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    /// <summary>Layers: the engine's built-in ones plus the user layers of ProjectSettings/TagManager.asset.</summary>
+    /// <summary>Layers: the names listed in ProjectSettings/TagManager.asset (built-in and user layers).</summary>
     [Serializable]
     public partial struct LayerMask
     {
         [SerializeField] private int m_Mask;
         [NonSerialized] private static string[] names;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
+        public int value => m_Mask;
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int value) => new LayerMask { m_Mask = value };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -495,8 +465,6 @@ namespace UnityEngine
             {
                 if (names != null) return names;
                 var list = new string[32];
-                string[] builtIn = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-                Array.Copy(builtIn, list, builtIn.Length);
                 string path = Path.Combine(AppContext.BaseDirectory, "ProjectSettings", "TagManager.asset");
                 if (File.Exists(path))
                 {
@@ -507,7 +475,7 @@ namespace UnityEngine
                         if (!inLayers) continue;
                         if (!line.TrimStart().StartsWith("-")) break;
                         string n = line.Trim().Substring(1).Trim();
-                        if (index >= 8 && index < 32) list[index] = n;
+                        if (index < 32) list[index] = n;
                         index++;
                     }
                 }
@@ -597,7 +565,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.deltaTime = deltaTime;
             Time.unscaledTimeAsDouble += deltaTime;
             Time.timeAsDouble += Time.deltaTime;
             inFrame = true;
@@ -644,11 +612,10 @@ namespace UnityEngine
             InputSystem.InputHost.ReleaseAll();
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
+        internal static void StopCoroutines(Behaviour owner)
         {
             foreach (Coroutine c in coroutines) if (ReferenceEquals(c.owner, owner)) c.done = true;
         }
-        internal static void StopCoroutines(Behaviour owner) { if (owner is MonoBehaviour mono) StopCoroutines(mono); }
 
         /// <summary>Calls a message method (any access) by name, as the engine does; exceptions are logged.</summary>
         internal static void Send(Behaviour target, string message)
@@ -699,12 +666,10 @@ namespace UnityEngine.Serialization
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-    public struct Scene { public string name { get; internal set; } }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => EngineHost.LoadScene(sceneName);
-        public static Scene GetActiveScene() => new Scene { name = EngineHost.ActiveScene };
     }
 }

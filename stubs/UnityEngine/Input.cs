@@ -1,38 +1,31 @@
 // Stand-in for the game engine's input system (the engine cannot be had here): one keyboard, one
 // mouse and one gamepad whose buttons the host presses and releases through InputHost; the
 // "this frame" flags and the mouse delta clear when the frame loop calls InputHost.EndFrame().
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    /// <summary>A button or key: held state plus the edges seen during the current frame.</summary>
+    /// <summary>A button or key: held state plus the press seen during the current frame.</summary>
     public class ButtonControl
     {
-        private bool pressed, pressedThisFrame, releasedThisFrame;
-        internal ButtonControl(string name) { this.name = name; }
-        public string name { get; }
-        public virtual bool isPressed => pressed;
+        private bool pressed, pressedThisFrame;
+        internal ButtonControl() { }
+        public bool isPressed => pressed;
         public virtual bool wasPressedThisFrame => pressedThisFrame;
-        public virtual bool wasReleasedThisFrame => releasedThisFrame;
         internal void Press() { if (pressed) return; pressed = true; pressedThisFrame = true; }
-        internal void Release() { if (!pressed) return; pressed = false; releasedThisFrame = true; }
-        internal void EndFrame() { pressedThisFrame = releasedThisFrame = false; }
+        internal void Release() => pressed = false;
+        internal void EndFrame() => pressedThisFrame = false;
         internal void Reset() { pressed = false; EndFrame(); }
     }
 
-    public class KeyControl : ButtonControl { internal KeyControl(string name) : base(name) { } }
+    public class KeyControl : ButtonControl { internal KeyControl() { } }
 
-    /// <summary>Reflects every key of its keyboard: held while any key is held, pressed this frame
-    /// when any key went down this frame.</summary>
+    /// <summary>Reflects every key of its keyboard: pressed this frame when any key went down this frame.</summary>
     public class AnyKeyControl : ButtonControl
     {
         private readonly Keyboard keyboard;
-        internal AnyKeyControl(Keyboard keyboard) : base("anyKey") { this.keyboard = keyboard; }
-        public override bool isPressed => Any(k => k.isPressed);
-        public override bool wasPressedThisFrame => Any(k => k.wasPressedThisFrame);
-        public override bool wasReleasedThisFrame => Any(k => k.wasReleasedThisFrame) && !isPressed;
-        private bool Any(Func<KeyControl, bool> test) { foreach (KeyControl key in keyboard.allKeys) if (test(key)) return true; return false; }
+        internal AnyKeyControl(Keyboard keyboard) { this.keyboard = keyboard; }
+        public override bool wasPressedThisFrame { get { foreach (KeyControl key in keyboard.allKeys) if (key.wasPressedThisFrame) return true; return false; } }
     }
 
     /// <summary>A two-axis value such as the mouse delta.</summary>
@@ -45,17 +38,10 @@ namespace UnityEngine.InputSystem
     public class Keyboard
     {
         // Key names as the engine's Key enum spells them (lower-cased for lookup).
-        private const string KeyNames = "space enter tab backquote quote semicolon comma period slash backslash leftBracket rightBracket minus equals " +
-            "a b c d e f g h i j k l m n o p q r s t u v w x y z digit1 digit2 digit3 digit4 digit5 digit6 digit7 digit8 digit9 digit0 " +
-            "leftShift rightShift leftAlt rightAlt leftCtrl rightCtrl leftMeta rightMeta contextMenu escape leftArrow rightArrow upArrow downArrow " +
-            "backspace pageDown pageUp home end insert delete capsLock numLock printScreen scrollLock pause numpadEnter numpadDivide numpadMultiply " +
-            "numpadPlus numpadMinus numpadPeriod numpadEquals numpad0 numpad1 numpad2 numpad3 numpad4 numpad5 numpad6 numpad7 numpad8 numpad9 " +
+        private const string KeyNames = "space enter a b c d e f g h i j k l m n o p q r s t u v w x y z " +
+            "digit1 digit2 digit3 digit4 digit5 digit6 digit7 digit8 digit9 digit0 leftShift leftCtrl escape leftArrow rightArrow upArrow downArrow " +
             "f1 f2 f3 f4 f5 f6 f7 f8 f9 f10 f11 f12";
-        private static readonly Dictionary<string, string> Aliases = new Dictionary<string, string>
-        {
-            ["shift"] = "leftshift", ["ctrl"] = "leftctrl", ["control"] = "leftctrl", ["alt"] = "leftalt", ["esc"] = "escape",
-            ["return"] = "enter", ["up"] = "uparrow", ["down"] = "downarrow", ["left"] = "leftarrow", ["right"] = "rightarrow",
-        };
+        private static readonly Dictionary<string, string> Aliases = new Dictionary<string, string> { ["shift"] = "leftshift", ["ctrl"] = "leftctrl" };
         private readonly Dictionary<string, KeyControl> keys = new Dictionary<string, KeyControl>();
         private readonly List<KeyControl> all = new List<KeyControl>();
 
@@ -63,7 +49,7 @@ namespace UnityEngine.InputSystem
 
         private Keyboard()
         {
-            foreach (string name in KeyNames.Split(' ')) { var key = new KeyControl(name); keys[name.ToLowerInvariant()] = key; all.Add(key); }
+            foreach (string name in KeyNames.Split(' ')) { var key = new KeyControl(); keys[name.ToLowerInvariant()] = key; all.Add(key); }
             anyKey = new AnyKeyControl(this);
         }
 
@@ -92,15 +78,15 @@ namespace UnityEngine.InputSystem
     public class Mouse
     {
         public static Mouse current { get; } = new Mouse();
-        public ButtonControl leftButton { get; } = new ButtonControl("leftButton");
-        public ButtonControl rightButton { get; } = new ButtonControl("rightButton");
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
         public Vector2Control delta { get; } = new Vector2Control();
     }
 
     public class Gamepad
     {
         public static Gamepad current { get; } = new Gamepad();
-        public ButtonControl buttonSouth { get; } = new ButtonControl("buttonSouth");
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
     }
 
     /// <summary>Stand-in only: the host's side of the devices (typed commands, tests, frame loop).</summary>

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    [System.Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+    public enum CollisionDetectionMode { ContinuousSpeculative = 3 }
+    [System.Flags] public enum CollisionFlags { None = 0, Below = 4 }
 
     public class Collider : Component
     {
@@ -27,7 +27,6 @@ namespace UnityEngine
             min = wc - we; max = wc + we;
             return true;
         }
-        public Bounds bounds => WorldBox(out Vector3 min, out Vector3 max) ? new Bounds((min + max) * 0.5f, max - min) : new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position)
             => WorldBox(out Vector3 min, out Vector3 max) ? Vector3.Min(Vector3.Max(position, min), max) : position;
     }
@@ -51,17 +50,17 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
         internal override bool LocalBox(out Vector3 c, out Vector3 s) { c = center; s = Vector3.one * (radius * 2f); return true; }
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        public Vector3 center { get; }
+        public float radius { get; } = 0.5f;
+        public float height { get; } = 2f;
+        public int direction { get; } = 1;
         internal override bool LocalBox(out Vector3 c, out Vector3 s)
         {
             c = center; s = Vector3.one * (radius * 2f);
@@ -88,9 +87,9 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public float skinWidth { get; set; } = 0.08f;
-        public float slopeLimit { get; set; } = 45f;
-        public float stepOffset { get; set; } = 0.3f;
+        public float skinWidth { get; } = 0.08f;
+        public float slopeLimit { get; } = 45f;
+        public float stepOffset { get; } = 0.3f;
         [System.NonSerialized] bool grounded;
         public bool isGrounded => enabled && grounded;
         internal override void EnabledChanged() => grounded = false;
@@ -140,11 +139,9 @@ namespace UnityEngine
 
     public struct Ray
     {
-        Vector3 dir;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get => dir; set => dir = value.normalized; }
-        public Vector3 GetPoint(float distance) => origin + dir * distance;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
     }
 
     public struct RaycastHit
@@ -268,10 +265,6 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
@@ -330,19 +323,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float aspect { get; set; } = 16f / 9f;
-        public float nearClipPlane { get; set; } = 0.3f;
-
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
-                    if (camera.enabled) return camera;
-                return null;
-            }
-        }
+        public float fieldOfView { get; } = 60f;
+        public float aspect { get; } = 16f / 9f;
 
         // A ray from the camera's position through viewport point (x, y); (0.5, 0.5) is forward.
         public Ray ViewportPointToRay(Vector3 position)

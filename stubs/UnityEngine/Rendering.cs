@@ -6,21 +6,8 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial;
-        [NonSerialized] private bool ownsMaterial;
         [NonSerialized] private Dictionary<string, Color> block;
-
-        // Reading `material` gives this renderer its own copy of the shared material, once.
-        public Material material
-        {
-            get
-            {
-                if (!ownsMaterial && sharedMaterial != null) { sharedMaterial = new Material(sharedMaterial); ownsMaterial = true; }
-                return sharedMaterial;
-            }
-            set { sharedMaterial = value; ownsMaterial = false; }
-        }
 
         internal virtual bool TryLocalBounds(out Bounds local)
         {
@@ -64,22 +51,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] private bool ownsMesh;
-        public Mesh mesh
-        {
-            get
-            {
-                if (!ownsMesh && sharedMesh != null) { sharedMesh = new Mesh { bounds = sharedMesh.bounds, name = sharedMesh.name + " Instance" }; ownsMesh = true; }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownsMesh = false; }
-        }
     }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite;
-        public Color color = Color.white;
         internal override bool TryLocalBounds(out Bounds local)
         {
             local = sprite != null ? sprite.bounds : default;
@@ -96,7 +72,6 @@ namespace UnityEngine
             set => Array.Resize(ref positions, Mathf.Max(0, value));
         }
         public Vector3 GetPosition(int index) => positions[index];
-        public void SetPosition(int index, Vector3 position) => positions[index] = position;
         public void SetPositions(Vector3[] newPositions) =>
             Array.Copy(newPositions, positions, Mathf.Min(newPositions.Length, positions.Length));
     }
@@ -104,44 +79,32 @@ namespace UnityEngine
     public class MaterialPropertyBlock
     {
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        public bool isEmpty => colors.Count == 0;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
         public void Clear() => colors.Clear();
     }
 
-    public class Texture : Object
-    {
-        protected int w, h;
-        public int width => w;
-        public int height => h;
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
         private static Texture2D white;
-        private Texture2D() { }
-        public Texture2D(int width, int height) { w = width; h = height; }
+        public Texture2D(int width, int height) { }
         public static Texture2D whiteTexture => white != null ? white : (white = new Texture2D(4, 4) { name = "UnityWhite" });
     }
 
     public sealed class Sprite : Object
     {
-        private Texture2D tex;
         private Rect area;
         private Vector2 normalizedPivot;
         private float ppu;
-        public Texture2D texture => tex;
-        public Rect rect => area;
-        public float pixelsPerUnit => ppu;
-        public Vector2 pivot => new Vector2(normalizedPivot.x * area.width, normalizedPivot.y * area.height);
         public Bounds bounds => new Bounds(
             new Vector3((0.5f - normalizedPivot.x) * area.width / ppu, (0.5f - normalizedPivot.y) * area.height / ppu, 0f),
             new Vector3(area.width / ppu, area.height / ppu, 0f));
 
         // The pivot is given relative to the rect (0..1), as in the engine.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { tex = texture, area = rect, normalizedPivot = pivot, ppu = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            new Sprite { area = rect, normalizedPivot = pivot, ppu = pixelsPerUnit, name = texture != null ? texture.name : "" };
     }
 
     public sealed class Shader : Object
@@ -150,8 +113,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, string[]> known = new Dictionary<string, string[]>
         {
             { "Universal Render Pipeline/Particles/Unlit", new[] { "_BaseColor", "_BaseMap" } },
-            { "Universal Render Pipeline/Unlit", new[] { "_BaseColor", "_BaseMap" } },
-            { "Universal Render Pipeline/Lit", new[] { "_BaseColor", "_BaseMap", "_EmissionColor" } },
             { "Sprites/Default", new[] { "_Color", "_MainTex" } },
         };
         private static readonly Dictionary<string, Shader> loaded = new Dictionary<string, Shader>();
@@ -174,13 +135,7 @@ namespace UnityEngine
         private List<Property> properties = new List<Property>();
         public Shader shader;
 
-        private Material() { }
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            foreach (Property p in source.properties) properties.Add(new Property { name = p.name, color = p.color, texture = p.texture });
-        }
 
         public bool HasProperty(string name) => shader != null && shader.HasProperty(name);
 
@@ -204,7 +159,7 @@ namespace UnityEngine
         public static void DrawLine(Vector3 from, Vector3 to) { }
     }
 
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public static class RenderSettings
     {
@@ -217,9 +172,9 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere = 2, Cone = 4, Box, Mesh, Circle = 10 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Cone = 4 }
+    public enum ParticleSystemRenderMode { Billboard }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -305,7 +260,6 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         private float EmitEnd => Mathf.Min(stopTime, loop ? float.MaxValue : playStart + duration);
-        public bool isEmitting => playing && Time.time < EmitEnd;
         // After emission ends the last particles live on for startLifetime.
         public bool isPlaying => playing && Time.time < EmitEnd + startLifetime.constant;
 

@@ -3,24 +3,23 @@
 // drawn. The host reads the tree from UIDocument.rootVisualElement and clicks buttons with Click().
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1 }
 }
 
 namespace UnityEngine.UIElements
 {
     public enum DisplayStyle { Flex, None }
-    public enum Position { Relative, Absolute }
-    public enum PickingMode { Position, Ignore }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum Position { Absolute = 1 }
+    public enum PickingMode { Ignore = 1 }
+    public enum Justify { Center = 1 }
+    public enum Align { Center = 2 }
+    public enum PanelScaleMode { ScaleWithScreenSize = 2 }
+    public enum ScrollViewMode { Vertical }
     public enum LengthUnit { Pixel, Percent }
 
     /// <summary>Shows a tree of elements; its root exists from the first read on.</summary>
@@ -40,17 +39,11 @@ namespace UnityEngine.UIElements
         public ThemeStyleSheet themeStyleSheet { get; set; }
     }
 
-    /// <summary>A style sheet read from a .uss file; the text is kept as read.</summary>
+    /// <summary>A style sheet found as a .uss file (nothing reads its rules).</summary>
     public class StyleSheet : ScriptableObject, IResourceFile
     {
-        public string text { get; private set; }
         protected virtual string extension => ".uss";
-        bool IResourceFile.LoadFile(string path)
-        {
-            if (!string.Equals(Path.GetExtension(path), extension, StringComparison.OrdinalIgnoreCase)) return false;
-            text = File.ReadAllText(path);
-            return true;
-        }
+        bool IResourceFile.LoadFile(string path) => string.Equals(Path.GetExtension(path), extension, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>A theme read from a .tss file.</summary>
@@ -60,57 +53,46 @@ namespace UnityEngine.UIElements
     {
         private readonly List<StyleSheet> sheets = new List<StyleSheet>();
         public void Add(StyleSheet sheet) { if (sheet == null) throw new ArgumentNullException(nameof(sheet)); if (!sheets.Contains(sheet)) sheets.Add(sheet); }
-        public bool Remove(StyleSheet sheet) => sheets.Remove(sheet);
-        public bool Contains(StyleSheet sheet) => sheets.Contains(sheet);
-        public int Count => sheets.Count;
-        public int count => sheets.Count;
-        public StyleSheet this[int index] => sheets[index];
     }
 
     public struct Length
     {
         public Length(float value, LengthUnit unit = LengthUnit.Pixel) { this.value = value; this.unit = unit; }
-        public float value { get; set; }
-        public LengthUnit unit { get; set; }
+        public float value { get; }
+        public LengthUnit unit { get; }
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static implicit operator Length(float value) => new Length(value);
-        public override string ToString() => value.ToString(CultureInfo.InvariantCulture) + (unit == LengthUnit.Percent ? "%" : "px");
     }
 
     public struct StyleLength
     {
         public StyleLength(Length value) { this.value = value; }
-        public Length value { get; set; }
+        public Length value { get; }
         public static implicit operator StyleLength(float value) => new StyleLength(value);
         public static implicit operator StyleLength(Length value) => new StyleLength(value);
-        public override string ToString() => value.ToString();
     }
 
     /// <summary>An enum style value: compare with `style.display == DisplayStyle.None` or read `.value`.</summary>
     public struct StyleEnum<T> where T : struct, IConvertible
     {
         public StyleEnum(T value) { this.value = value; }
-        public T value { get; set; }
+        public T value { get; }
         public static implicit operator StyleEnum<T>(T value) => new StyleEnum<T>(value);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => EqualityComparer<T>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !(a == b);
-        public override bool Equals(object obj) => obj is StyleEnum<T> other && this == other;
-        public override int GetHashCode() => value.GetHashCode();
-        public override string ToString() => value.ToString();
     }
 
     public struct StyleColor
     {
         public StyleColor(Color value) { this.value = value; }
-        public Color value { get; set; }
+        public Color value { get; }
         public static implicit operator StyleColor(Color value) => new StyleColor(value);
-        public override string ToString() => value.ToString();
     }
 
     public struct StyleFont
     {
         public StyleFont(Font value) { this.value = value; }
-        public Font value { get; set; }
+        public Font value { get; }
         public static implicit operator StyleFont(Font value) => new StyleFont(value);
     }
 
@@ -156,7 +138,6 @@ namespace UnityEngine.UIElements
 
         /// <summary>The element's own (hierarchy) children, in order.</summary>
         public IEnumerable<VisualElement> Children() => children.AsReadOnly();
-        public int childCount => children.Count;
 
         public void Add(VisualElement child)
         {
@@ -177,9 +158,6 @@ namespace UnityEngine.UIElements
         }
 
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
-        public void RemoveFromClassList(string className) => classes.Remove(className);
-        public bool ClassListContains(string className) => classes.Contains(className);
-        public IEnumerable<string> GetClasses() => classes.AsReadOnly();
 
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
@@ -205,7 +183,6 @@ namespace UnityEngine.UIElements
 
     public class Button : TextElement
     {
-        public Button() { }
         public Button(Action clickEvent) { if (clickEvent != null) clicked += clickEvent; }
         public event Action clicked;
 
@@ -223,8 +200,7 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T>
     {
-        public ChangeEvent(T previousValue, T newValue) { this.previousValue = previousValue; this.newValue = newValue; }
-        public T previousValue { get; }
+        public ChangeEvent(T newValue) { this.newValue = newValue; }
         public T newValue { get; }
     }
 
@@ -235,7 +211,7 @@ namespace UnityEngine.UIElements
         private readonly List<EventCallback<ChangeEvent<T>>> callbacks = new List<EventCallback<ChangeEvent<T>>>();
         private T current;
         protected BaseField(string label) { this.label = label; }
-        public string label { get; set; }
+        public string label { get; }
 
         public T value
         {
@@ -244,31 +220,26 @@ namespace UnityEngine.UIElements
             {
                 T next = Coerce(value);
                 if (EqualityComparer<T>.Default.Equals(current, next)) return;
-                var change = new ChangeEvent<T>(current, next);
+                var change = new ChangeEvent<T>(next);
                 current = next;
                 foreach (EventCallback<ChangeEvent<T>> callback in callbacks.ToArray()) callback(change);
             }
         }
         public void SetValueWithoutNotify(T newValue) => current = Coerce(newValue);
         public void RegisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) { if (callback != null && !callbacks.Contains(callback)) callbacks.Add(callback); }
-        public void UnregisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) => callbacks.Remove(callback);
         private protected virtual T Coerce(T candidate) => candidate;
     }
 
     public class Toggle : BaseField<bool>
     {
-        public Toggle() : this(null) { }
         public Toggle(string label) : base(label) { }
     }
 
-    /// <summary>A float between lowValue and highValue (either order); values are clamped.</summary>
+    /// <summary>A float between start and end (either order); values are clamped.</summary>
     public class Slider : BaseField<float>
     {
         private float low, high;
-        public Slider() : this(null) { }
         public Slider(string label, float start = 0f, float end = 10f) : base(label) { low = start; high = end; SetValueWithoutNotify(value); }
-        public float lowValue { get => low; set { low = value; SetValueWithoutNotify(this.value); } }
-        public float highValue { get => high; set { high = value; SetValueWithoutNotify(this.value); } }
         public bool showInputField { get; set; }
         private protected override float Coerce(float candidate) => Math.Clamp(candidate, Math.Min(low, high), Math.Max(low, high));
     }
@@ -285,9 +256,8 @@ namespace UnityEngine.UIElements
     public class ScrollView : VisualElement
     {
         private readonly VisualElement content = new VisualElement { name = "unity-content-container" };
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode) { mode = scrollViewMode; AddToHierarchy(content); }
-        public ScrollViewMode mode { get; set; }
+        public ScrollViewMode mode { get; }
         public override VisualElement contentContainer => content;
     }
 }

@@ -88,8 +88,7 @@ namespace UnityEngine.Rendering
         [SerializeField] protected T m_Value;
         protected VolumeParameter() { }
         public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
-        public virtual T value { get => m_Value; set => m_Value = value; }
-        public static implicit operator T(VolumeParameter<T> parameter) => parameter.value;
+        public T value { get => m_Value; set => m_Value = value; }
     }
 
     [Serializable]
@@ -105,16 +104,6 @@ namespace UnityEngine.Rendering
         protected FloatParameter() { }
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
     }
-
-    [Serializable]
-    public class ClampedFloatParameter : FloatParameter
-    {
-        public float min, max;
-        private ClampedFloatParameter() { }
-        public ClampedFloatParameter(float value, float min, float max, bool overrideState = false)
-            : base(Mathf.Clamp(value, min, max), overrideState) { this.min = min; this.max = max; }
-        public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
-    }
 }
 
 namespace UnityEngine.Rendering.Universal
@@ -122,9 +111,6 @@ namespace UnityEngine.Rendering.Universal
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
         public ColorParameter colorFilter = new ColorParameter(Color.white);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
-        public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 }
