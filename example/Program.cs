@@ -237,7 +237,7 @@ public static class Program
         // A row of plain labels (key and value) reads on one line.
         if (children.Count == 2 && children.All(c => c.GetType() == typeof(Label)))
         {
-            lines.Add(string.Join(": ", children.Where(c => c.visibleInHierarchy).Select(c => ((Label)c).text)).Replace("\n", "\n  "));
+            lines.Add(string.Join(": ", children.Where(c => c.visibleInHierarchy && ((Label)c).text != "").Select(c => ((Label)c).text)).Replace("\n", "\n  "));
             return;
         }
         foreach (VisualElement child in children) Print(child, lines);
