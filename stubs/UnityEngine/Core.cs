@@ -193,11 +193,7 @@ namespace UnityEngine
         internal static void Activate(GameObject go)
         {
             foreach (Component c in go.components.ToArray())
-            {
-                if (!(c is Behaviour b) || b.destroyed || !go.activeInHierarchy) continue;
-                if (!b.awoken) { b.awoken = true; EngineHost.Send(b, "Awake"); }
-                if (b.enabledField && !b.enableCalled && go.activeInHierarchy && !b.destroyed) { b.enableCalled = true; EngineHost.Send(b, "OnEnable"); }
-            }
+                if (c is Behaviour b && go.activeInHierarchy) b.Wake();
             foreach (Transform child in go.transform.children.ToArray())
                 if (child.gameObject.activeField && go.activeInHierarchy) Activate(child.gameObject);
         }
@@ -217,9 +213,8 @@ namespace UnityEngine
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyTree(false);
             foreach (Component c in components.ToArray())
             {
-                if (c is Behaviour b && b.awoken) EngineHost.Send(b, "OnDestroy");
+                if (c is Behaviour b) b.Retire();
                 c.destroyed = true;
-                if (c is Behaviour behaviour) EngineHost.behaviours.Remove(behaviour);
             }
             if (detach) transform.SetParentSilently(null, true);
             destroyed = true;
@@ -228,13 +223,7 @@ namespace UnityEngine
 
         internal void RemoveComponent(Component c)
         {
-            if (c is Behaviour b)
-            {
-                b.CallDisable();
-                EngineHost.StopCoroutines(b);
-                if (b.awoken) EngineHost.Send(b, "OnDestroy");
-                EngineHost.behaviours.Remove(b);
-            }
+            if (c is Behaviour b) b.Retire();
             c.destroyed = true;
             components.Remove(c);
         }
@@ -255,12 +244,7 @@ namespace UnityEngine
                 foreach (Type needed in req.types)
                     if (needed != null && GetComponent(needed) == null) AddComponent(needed);
             Component c = AddComponentRaw(type);
-            if (c is Behaviour b && activeInHierarchy)
-            {
-                b.awoken = true;
-                EngineHost.Send(b, "Awake");
-                if (b.enabledField && activeInHierarchy && !b.destroyed) { b.enableCalled = true; EngineHost.Send(b, "OnEnable"); }
-            }
+            if (c is Behaviour b && activeInHierarchy) b.Wake();
             return c;
         }
 
@@ -317,12 +301,36 @@ namespace UnityEngine
                 if (enabledField == value) return;
                 enabledField = value;
                 if (destroyed || !awoken || !gameObject.activeInHierarchy) return;
-                if (value && !enableCalled) { enableCalled = true; EngineHost.Send(this, "OnEnable"); }
-                else if (!value) CallDisable();
+                if (value) CallEnable();
+                else CallDisable();
             }
         }
 
         public bool isActiveAndEnabled => !destroyed && enabledField && owner != null && owner.activeInHierarchy;
+
+        /// <summary>Awake once, then OnEnable, for a behaviour whose object is active in the hierarchy.</summary>
+        internal void Wake()
+        {
+            if (destroyed) return;
+            if (!awoken) { awoken = true; EngineHost.Send(this, "Awake"); }
+            CallEnable();
+        }
+
+        internal void CallEnable()
+        {
+            if (!enabledField || enableCalled || destroyed || !gameObject.activeInHierarchy) return;
+            enableCalled = true;
+            EngineHost.Send(this, "OnEnable");
+        }
+
+        /// <summary>OnDisable (if enabled), coroutines stopped, OnDestroy (if awoken), out of the frame loop.</summary>
+        internal void Retire()
+        {
+            CallDisable();
+            EngineHost.StopCoroutines(this);
+            if (awoken) EngineHost.Send(this, "OnDestroy");
+            EngineHost.behaviours.Remove(this);
+        }
 
         internal void CallDisable()
         {
@@ -553,8 +561,7 @@ namespace UnityEngine
                 return;
             }
             if (inFrame) { pendingScene = name; return; }
-            foreach (GameObject go in GameObject.all.ToArray())
-                if (!go.destroyed && go.transform.parent == null) go.DestroyTree(true);
+            DestroyAll();
             coroutines.Clear();
             pendingDestroys.Clear();
             ActiveScene = name;
@@ -595,8 +602,7 @@ namespace UnityEngine
         /// <summary>Destroys every object and forgets the scene list, time and input (for tests).</summary>
         public static void Reset()
         {
-            foreach (GameObject go in GameObject.all.ToArray())
-                if (!go.destroyed && go.transform.parent == null) go.DestroyTree(true);
+            DestroyAll();
             GameObject.all.Clear();
             behaviours.Clear();
             coroutines.Clear();
@@ -610,6 +616,12 @@ namespace UnityEngine
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             InputSystem.InputHost.ReleaseAll();
+        }
+
+        private static void DestroyAll()
+        {
+            foreach (GameObject go in GameObject.all.ToArray())
+                if (!go.destroyed && go.transform.parent == null) go.DestroyTree(true);
         }
 
         internal static void StopCoroutines(Behaviour owner)
