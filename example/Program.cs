@@ -101,14 +101,13 @@ public static class Program
     /// <summary>Runs a [ContextMenu] item of a component on the named object, as the editor does.</summary>
     public static string Menu(string objectName, string item)
     {
-        foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(t => t.name == objectName))
-            foreach (Component component in t.GetComponents<Component>())
-                foreach (MethodInfo method in component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (method.GetCustomAttributes<ContextMenu>().Any(m => string.Equals(m.menuItem, item, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        method.Invoke(component, null);
-                        return $"Ran {component.GetType().Name}/{item} on {objectName}";
-                    }
+        foreach (Component component in ComponentsOf(objectName))
+            foreach (MethodInfo method in component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                if (method.GetCustomAttributes<ContextMenu>().Any(m => string.Equals(m.menuItem, item, StringComparison.OrdinalIgnoreCase)))
+                {
+                    method.Invoke(component, null);
+                    return $"Ran {component.GetType().Name}/{item} on {objectName}";
+                }
         return $"No menu item '{item}' on '{objectName}'";
     }
 
@@ -119,8 +118,7 @@ public static class Program
     /// </summary>
     public static string SetMember(string objectName, string path, string value)
     {
-        foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(t => t.name == objectName))
-            foreach (Component component in t.GetComponents<Component>())
+        foreach (Component component in ComponentsOf(objectName))
             {
                 object target = component;
                 string[] parts = path.Split('.');
@@ -128,13 +126,8 @@ public static class Program
                 int first = parts.Length > 1 && parts[0] == component.GetType().Name ? 1 : 0;
                 for (int i = first; target != null; i++)
                 {
-                    Type type = target.GetType();
-                    FieldInfo field = null; PropertyInfo property = null;
-                    for (Type s = type; s != null && field == null && property == null; s = s.BaseType)
-                    {
-                        field = s.GetField(parts[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                        property = field == null ? s.GetProperty(parts[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly) : null;
-                    }
+                    FieldInfo field = DemoScenes.FieldOf(target.GetType(), parts[i]);
+                    PropertyInfo property = field == null ? target.GetType().GetProperty(parts[i], BindingFlags.Instance | BindingFlags.Public) : null;
                     if (field == null && (property == null || !property.CanWrite)) break;
                     if (i < parts.Length - 1) { target = field?.GetValue(target); continue; }
                     object converted = Convert(field != null ? field.FieldType : property.PropertyType, value);
@@ -144,6 +137,11 @@ public static class Program
             }
         return $"No field '{path}' on '{objectName}'";
     }
+
+    /// <summary>Every component of every object (active or not) with the given name.</summary>
+    private static IEnumerable<Component> ComponentsOf(string objectName) =>
+        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .Where(t => t.name == objectName).SelectMany(t => t.GetComponents<Component>());
 
     private static object Convert(Type type, string value)
     {

@@ -63,15 +63,8 @@ internal static class Game
 
     public static S_Platform Tile(int row, int column) => S_PlatformGridController.Instance.GetPlatform(row, column).GetComponent<S_Platform>();
 
-    public static T Field<T>(object target, string name)
-    {
-        for (Type t = target.GetType(); t != null; t = t.BaseType)
-        {
-            var field = t.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly);
-            if (field != null) return (T)field.GetValue(target);
-        }
-        throw new MissingFieldException(name);
-    }
+    public static T Field<T>(object target, string name) =>
+        (T)(DemoScenes.FieldOf(target.GetType(), name) ?? throw new MissingFieldException(name)).GetValue(target);
 
     /// <summary>Puts the player's feet at a point (the host moving the body).</summary>
     public static void Teleport(Vector3 feet) => Player.transform.position = feet;
