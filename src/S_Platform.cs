@@ -138,6 +138,7 @@ public class S_Platform : MonoBehaviour
         spearTravelDistance = settings.travelDistance;
         teleportSpearToOrigin = settings.teleportToOrigin;
         spearDamage?.SetHorizontalHitboxMultiplier(settings.horizontalHitboxMultiplier);
+        ApplyCurrentSteamSettings();
     }
 
     public void ApplySteamSettings(PlatformSteamSettings settings)

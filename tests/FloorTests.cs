@@ -193,8 +193,10 @@ public class FloorTests
         Transform spear = tile.SpearObject;
         Vector3 origin = spear.position;
         AudioSource launch = tile.GetComponentInChildren<AudioSource>();
+        // A wave's 1.5 s warning: the steam lasts until the spear fires.
+        tile.ApplySpearSettings(new PlatformSpearSettings { preparationTime = 1.5f, travelDistance = 4f });
         tile.LaunchSpear();
-        Game.Wait(0.5f); // preparing for 0.75 s
+        Game.Wait(1.4f);
         Assert.True(Steam(tile).isPlaying);
         Assert.False(tile.IsSpearActive);
         Assert.Equal(origin, spear.position);
