@@ -33,7 +33,7 @@ public static class Program
             if (file != null) Console.WriteLine("> " + line);
             if (line == "quit") break;
             try { Run(line); }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException) { Console.WriteLine("Could not read: " + line); }
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is IndexOutOfRangeException || e is ArgumentException) { Console.WriteLine("Could not read: " + line); }
         }
         return 0;
     }
@@ -65,12 +65,19 @@ public static class Program
         for (int i = Math.Max(1, (int)Math.Round(seconds / Frame)); i > 0; i--) EngineHost.RunFrame(Frame);
     }
 
-    /// <summary>Presses a key or button for one frame, or holds it for the given seconds, then lets go.</summary>
-    public static void Hold(string control, float seconds)
+    /// <summary>
+    /// Presses keys or buttons joined by '+' ("shift+w") together for one frame, or holds them for
+    /// the given seconds, then lets them all go; an unknown name presses nothing.
+    /// </summary>
+    public static void Hold(string controls, float seconds)
     {
-        if (!InputHost.Press(control)) { Console.WriteLine("Unknown key: " + control); return; }
+        string[] names = controls.Split('+');
+        // Release answers false for an unknown name and changes nothing for a key that is not held.
+        string unknown = names.FirstOrDefault(name => !InputHost.Release(name));
+        if (unknown != null) { Console.WriteLine("Unknown key: " + unknown); return; }
+        foreach (string name in names) InputHost.Press(name);
         Wait(seconds > 0f ? seconds : Frame);
-        InputHost.Release(control);
+        foreach (string name in names) InputHost.Release(name);
         EngineHost.RunFrame(Frame);
     }
 
@@ -96,7 +103,7 @@ public static class Program
         return "No visible, enabled control for: " + command;
     }
 
-    private static bool Starts(string text, string prefix) => text != null && text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+    private static bool Starts(string text, string prefix) => text != null && prefix.Length > 0 && text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Runs a [ContextMenu] item of a component on the named object, as the editor does.</summary>
     public static string Menu(string objectName, string item)
@@ -200,7 +207,9 @@ public static class Program
         }
         var lights = UnityEngine.Object.FindFirstObjectByType<S_GlobalVolumeLightSwitch>();
         var volume = lights != null ? lights.GetComponent<UnityEngine.Rendering.Volume>() : null;
-        if (volume != null && volume.HasInstantiatedProfile() && volume.profile.TryGet(out UnityEngine.Rendering.Universal.ColorAdjustments grading))
+        // The profile in use: the volume's own instance when it has one, else the shared profile.
+        var profile = volume == null ? null : volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile;
+        if (profile != null && profile.TryGet(out UnityEngine.Rendering.Universal.ColorAdjustments grading))
             text.Append($"Atmosphere: filter {grading.colorFilter.value}, fog {(RenderSettings.fog ? RenderSettings.fogDensity.ToString("0.0000", CultureInfo.InvariantCulture) : "off")}, lights {(lights.IsLightOn ? "on" : "off")} (brightness {lights.Brightness:0.00})\n");
         PetController pet = PetController.instance;
         if (pet != null)

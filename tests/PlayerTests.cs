@@ -35,13 +35,9 @@ public class PlayerTests
         // Half a second at walk 5, run 8 and crouch 2.5 m/s.
         Game.Do("hold w 0.5");
         Assert.Equal(4.5f, Feet.z, 2);
-        InputHost.Press("shift");
-        Game.Do("hold s 0.5");
-        InputHost.Release("shift");
+        Game.Do("hold shift+s 0.5");
         Assert.Equal(0.5f, Feet.z, 2);
-        InputHost.Press("ctrl");
-        Game.Do("hold w 0.5");
-        InputHost.Release("ctrl");
+        Game.Do("hold ctrl+w 0.5");
         Assert.Equal(1.75f, Feet.z, 2);
 
         Game.Do("press space");
