@@ -277,6 +277,23 @@ public class MiniGameTests
     }
 
     [Fact]
+    public void WalkingIntoARaisedTileStopsAtItsSide()
+    {
+        Begin(Need.Sleepiness);
+        Game.WaitUntil(() => Sleep.CurrentPhase == SleepPhase.Searching);
+        // A raised tile with a resting tile south of it: walking north from there meets its side.
+        Vector2Int cell = Enumerable.Range(5, 20).Select(i => new Vector2Int(i % 5, i / 5)).First(c =>
+            Game.Tile(c.y, c.x).transform.localPosition.y > 1.9f && Game.Tile(c.y - 1, c.x).transform.localPosition.y == 0f);
+        Vector3 raised = Game.Tile(cell.y, cell.x).transform.position;
+        Game.Teleport(new Vector3(raised.x, 0f, raised.z - 2f));
+        Game.Do("hold w 1");
+        // The body's radius is 0.5 and the tile's south side is 1 from its centre.
+        Assert.Equal(raised.z - 1.5f, Game.Player.transform.position.z, 3);
+        Assert.Equal(0f, Game.Player.transform.position.y, 3);
+        Assert.False(Game.Player.IsDead);
+    }
+
+    [Fact]
     public void SleepSearchThatRunsOutOfTimeFailsAndRestoresTilesAndLights()
     {
         Begin(Need.Sleepiness);

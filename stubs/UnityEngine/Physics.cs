@@ -105,20 +105,42 @@ namespace UnityEngine
             return true;
         }
 
-        // Moves by motion, then stands the foot on the highest other solid box top it fell to or
-        // stepped onto (between the foot after the move and the foot before it plus stepOffset).
+        // Moves by motion: first up or down, then along x and along z, each horizontal part stopping
+        // at the side of another solid box that the body would enter, whose top is above the foot
+        // plus stepOffset and that it does not pass under, so the other part still slides along it.
+        // Then it stands the foot on the highest other solid box top it fell to or stepped onto
+        // (between the foot after the move and the foot before it plus stepOffset).
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled) { grounded = false; return CollisionFlags.None; }
+            var solids = new List<(Vector3 min, Vector3 max)>();
+            foreach (Collider other in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+                if (other != this && other.enabled && !other.isTrigger && !other.transform.IsChildOf(transform) &&
+                    other.WorldBox(out Vector3 bmin, out Vector3 bmax)) solids.Add((bmin, bmax));
             WorldBox(out Vector3 min, out _);
             float footBefore = min.y;
-            transform.position += motion;
+            transform.position += Vector3.up * motion.y;
             WorldBox(out min, out Vector3 max);
-            float footAfter = min.y, best = float.NegativeInfinity;
-            foreach (Collider other in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            float stepTop = System.Math.Max(footBefore, min.y) + stepOffset;
+            foreach (int axis in new[] { 0, 2 })
             {
-                if (other == this || !other.enabled || other.isTrigger || other.transform.IsChildOf(transform) ||
-                    !other.WorldBox(out Vector3 bmin, out Vector3 bmax)) continue;
+                int across = 2 - axis;
+                float move = motion[axis];
+                foreach ((Vector3 bmin, Vector3 bmax) in solids)
+                {
+                    if (bmax.y <= stepTop || bmin.y >= max.y - Physics.Eps ||
+                        bmin[across] >= max[across] - Physics.Eps || bmax[across] <= min[across] + Physics.Eps) continue;
+                    if (move > 0f && max[axis] <= bmin[axis] + Physics.Eps) move = System.Math.Min(move, System.Math.Max(0f, bmin[axis] - max[axis]));
+                    else if (move < 0f && min[axis] >= bmax[axis] - Physics.Eps) move = System.Math.Max(move, System.Math.Min(0f, bmax[axis] - min[axis]));
+                }
+                Vector3 shift = Vector3.zero;
+                shift[axis] = move;
+                transform.position += shift;
+                min += shift; max += shift;
+            }
+            float footAfter = min.y, best = float.NegativeInfinity;
+            foreach ((Vector3 bmin, Vector3 bmax) in solids)
+            {
                 if (bmin.x >= max.x - Physics.Eps || bmax.x <= min.x + Physics.Eps ||
                     bmin.z >= max.z - Physics.Eps || bmax.z <= min.z + Physics.Eps) continue;
                 if (bmax.y >= footAfter - Physics.Eps && bmax.y <= footBefore + stepOffset && bmax.y > best) best = bmax.y;
