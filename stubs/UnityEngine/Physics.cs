@@ -113,10 +113,9 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled) { grounded = false; return CollisionFlags.None; }
-            var solids = new List<(Vector3 min, Vector3 max)>();
-            foreach (Collider other in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (other != this && other.enabled && !other.isTrigger && !other.transform.IsChildOf(transform) &&
-                    other.WorldBox(out Vector3 bmin, out Vector3 bmax)) solids.Add((bmin, bmax));
+            // Other solid boxes: every layer, triggers left out, the body's own colliders too.
+            List<Physics.Box> solids = Physics.Boxes(Physics.AllLayers, QueryTriggerInteraction.Ignore);
+            solids.RemoveAll(b => b.collider.transform.IsChildOf(transform));
             WorldBox(out Vector3 min, out _);
             float footBefore = min.y;
             transform.position += Vector3.up * motion.y;
@@ -126,12 +125,12 @@ namespace UnityEngine
             {
                 int across = 2 - axis;
                 float move = motion[axis];
-                foreach ((Vector3 bmin, Vector3 bmax) in solids)
+                foreach (Physics.Box box in solids)
                 {
-                    if (bmax.y <= stepTop || bmin.y >= max.y - Physics.Eps ||
-                        bmin[across] >= max[across] - Physics.Eps || bmax[across] <= min[across] + Physics.Eps) continue;
-                    if (move > 0f && max[axis] <= bmin[axis] + Physics.Eps) move = System.Math.Min(move, System.Math.Max(0f, bmin[axis] - max[axis]));
-                    else if (move < 0f && min[axis] >= bmax[axis] - Physics.Eps) move = System.Math.Max(move, System.Math.Min(0f, bmax[axis] - min[axis]));
+                    if (box.max.y <= stepTop || box.min.y >= max.y - Physics.Eps ||
+                        box.min[across] >= max[across] - Physics.Eps || box.max[across] <= min[across] + Physics.Eps) continue;
+                    if (move > 0f && max[axis] <= box.min[axis] + Physics.Eps) move = System.Math.Min(move, System.Math.Max(0f, box.min[axis] - max[axis]));
+                    else if (move < 0f && min[axis] >= box.max[axis] - Physics.Eps) move = System.Math.Max(move, System.Math.Min(0f, box.max[axis] - min[axis]));
                 }
                 Vector3 shift = Vector3.zero;
                 shift[axis] = move;
@@ -139,11 +138,11 @@ namespace UnityEngine
                 min += shift; max += shift;
             }
             float footAfter = min.y, best = float.NegativeInfinity;
-            foreach ((Vector3 bmin, Vector3 bmax) in solids)
+            foreach (Physics.Box box in solids)
             {
-                if (bmin.x >= max.x - Physics.Eps || bmax.x <= min.x + Physics.Eps ||
-                    bmin.z >= max.z - Physics.Eps || bmax.z <= min.z + Physics.Eps) continue;
-                if (bmax.y >= footAfter - Physics.Eps && bmax.y <= footBefore + stepOffset && bmax.y > best) best = bmax.y;
+                if (box.min.x >= max.x - Physics.Eps || box.max.x <= min.x + Physics.Eps ||
+                    box.min.z >= max.z - Physics.Eps || box.max.z <= min.z + Physics.Eps) continue;
+                if (box.max.y >= footAfter - Physics.Eps && box.max.y <= footBefore + stepOffset && box.max.y > best) best = box.max.y;
             }
             grounded = best > float.NegativeInfinity;
             if (grounded) transform.position += Vector3.up * (best - footAfter);
@@ -183,11 +182,11 @@ namespace UnityEngine
 
         internal static Vector3 Abs(Vector3 v) => new Vector3(System.Math.Abs(v.x), System.Math.Abs(v.y), System.Math.Abs(v.z));
 
-        struct Box { public Collider collider; public Vector3 min, max; }
+        internal struct Box { public Collider collider; public Vector3 min, max; }
 
         // Enabled colliders on active objects that pass the layer mask and trigger rule
         // (UseGlobal acts as Collide: the engine's default hits triggers).
-        static List<Box> Boxes(int layerMask, QueryTriggerInteraction triggers)
+        internal static List<Box> Boxes(int layerMask, QueryTriggerInteraction triggers)
         {
             List<Box> list = new List<Box>();
             foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
