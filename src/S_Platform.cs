@@ -262,6 +262,8 @@ public class S_Platform : MonoBehaviour
         }
 
         spearObject.gameObject.SetActive(true);
+        // A spear left up (teleportSpearToOrigin off) goes back to its origin before it rises again.
+        ResetSpearImmediate();
         spearRoutine = StartCoroutine(LaunchSpearRoutine());
     }
 

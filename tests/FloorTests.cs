@@ -207,6 +207,14 @@ public class FloorTests
         Assert.True(sound);
         Assert.False(Steam(tile).isPlaying);
         Assert.Equal(origin, spear.position);
+
+        // Without the return the spear stays up, and the next launch rises again from its origin.
+        tile.ApplySpearSettings(new PlatformSpearSettings { preparationTime = 0.1f, travelDistance = 4f, teleportToOrigin = false });
+        tile.LaunchSpear();
+        Game.Wait(1f);
+        tile.LaunchSpear();
+        Game.Wait(1f);
+        Assert.Equal(origin.y + 4f, spear.position.y, 3);
     }
 
     [Fact]
