@@ -684,7 +684,8 @@ public class S_Platform : MonoBehaviour
             return;
         }
 
-        Material material = steamMaterial != null ? steamMaterial : particleRenderer.sharedMaterial;
+        // An assigned material is copied, so the tint below leaves the shared asset as it is.
+        Material material = steamMaterial != null ? new Material(steamMaterial) : particleRenderer.sharedMaterial;
         bool hasCompatibleMaterial = material != null
             && material.shader != null
             && material.shader.name == shader.name;

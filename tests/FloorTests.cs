@@ -275,9 +275,12 @@ public class FloorTests
         ParticleSystem steam = Steam(tile);
         Assert.Equal(1.2f, steam.main.startLifetime.constant);
         Assert.Equal(0.3f, steam.velocityOverLifetime.y.constant);
-        Assert.Same(material, steam.GetComponent<ParticleSystemRenderer>().sharedMaterial);
-        Assert.Equal(new Color(0.2f, 0.4f, 0.6f, 0.5f), material.GetColor("_BaseColor"));
-        Assert.Same(texture, material.GetTexture("_BaseMap"));
+        Material copy = steam.GetComponent<ParticleSystemRenderer>().sharedMaterial;
+        Assert.NotSame(material, copy);
+        Assert.Same(material.shader, copy.shader);
+        Assert.Equal(new Color(0.2f, 0.4f, 0.6f, 0.5f), copy.GetColor("_BaseColor"));
+        Assert.Same(texture, copy.GetTexture("_BaseMap"));
+        Assert.Equal(default, material.GetColor("_BaseColor")); // the asset itself is left alone
 
         var foreign = new Material(Shader.Find("Sprites/Default"));
         tile.ApplySteamSettings(new PlatformSteamSettings { material = foreign });

@@ -136,6 +136,12 @@ namespace UnityEngine
         public Shader shader;
 
         public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            properties = source.properties.ConvertAll(p => new Property { name = p.name, color = p.color, texture = p.texture });
+        }
 
         public bool HasProperty(string name) => shader != null && shader.HasProperty(name);
 
