@@ -357,8 +357,8 @@ public sealed class PetLogic
 
     private void DrainRestart()
     {
-        // The drainingRestart guard prevents the nested Initialize from draining recursively; its
-        // own Execute drains afterwards.
+        // The drainingRestart guard prevents the nested Initialize from draining recursively; a
+        // restart that its handlers queued meanwhile is drained here once it returns.
         if (pendingSettings == null || drainingRestart) return;
         Settings snapshot = pendingSettings;
         int? seed = pendingSeed;
@@ -366,6 +366,7 @@ public sealed class PetLogic
         drainingRestart = true;
         try { Initialize(snapshot, seed); }
         finally { drainingRestart = false; }
+        DrainRestart();
     }
 
     // Feeding is always correct for Hunger, playing for Boredom, and sleeping
