@@ -166,10 +166,9 @@ public class GDT_Utils : MonoBehaviour
         while (parent != null)
         {
             parameter = parent.GetComponent<T>();
-            // For Unity components a destroyed object compares equal to null here only through the
-            // Unity overload when T is known as UnityEngine.Object; through a generic T this is a
-            // plain reference check.
-            if (parameter != null)
+            // A generic T compares by reference, so an engine object is tested through its own
+            // operator, which treats a destroyed or missing component as null.
+            if (parameter is Object found ? found != null : parameter != null)
                 return true;
 
             parent = parent.parent;
