@@ -111,7 +111,7 @@ namespace UnityEngine
 
         private static readonly Type[] EngineBases = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(ScriptableObject) };
 
-        private static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
+        private protected static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
         {
             for (Type t = from.GetType(); t != null && Array.IndexOf(EngineBases, t) < 0; t = t.BaseType)
             {

@@ -138,9 +138,8 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
-            shader = source.shader;
+            CopyFields(source, this, new Dictionary<Object, Object>());
             name = source.name;
-            properties = source.properties.ConvertAll(p => new Property { name = p.name, color = p.color, texture = p.texture });
         }
 
         public bool HasProperty(string name) => shader != null && shader.HasProperty(name);
