@@ -71,7 +71,7 @@ public class S_FirstPersonController : MonoBehaviour
             objectiveLabel.style.paddingTop = objectiveLabel.style.paddingBottom = 10;
             // The banner shares the lazily created HUD document with the death overlay and the
             // prompt.
-            deathDocument.rootVisualElement.Add(objectiveLabel);
+            hudDocument.rootVisualElement.Add(objectiveLabel);
         }
         objectiveLabel.text = text;
         objectiveLabel.style.display = DisplayStyle.Flex;
@@ -94,8 +94,8 @@ public class S_FirstPersonController : MonoBehaviour
     private Quaternion fallStartRotation, fallEndRotation;
     private float deathElapsed;
     private float invulnerableUntil;
-    private UIDocument deathDocument;
-    private PanelSettings deathPanel;
+    private UIDocument hudDocument;
+    private PanelSettings hudPanel;
     private VisualElement deathOverlay;
     private Label respawnLabel;
 
@@ -367,19 +367,19 @@ public class S_FirstPersonController : MonoBehaviour
     {
         // The HUD is built once, on first use, by the objective banner, the prompt or death. Every
         // element ignores picking, so the HUD never takes mouse clicks.
-        if (deathDocument == null)
+        if (hudDocument == null)
         {
             var gameObject = new GameObject("Player HUD");
             gameObject.transform.SetParent(transform, false);
-            deathDocument = gameObject.AddComponent<UIDocument>();
-            deathPanel = ScriptableObject.CreateInstance<PanelSettings>();
-            deathPanel.name = "Player HUD (runtime)";
+            hudDocument = gameObject.AddComponent<UIDocument>();
+            hudPanel = ScriptableObject.CreateInstance<PanelSettings>();
+            hudPanel.name = "Player HUD (runtime)";
             // A high sorting order draws this panel above other UI panels with lower order.
-            deathPanel.sortingOrder = 200;
-            deathPanel.scaleMode = PanelScaleMode.ScaleWithScreenSize;
-            deathPanel.referenceResolution = new Vector2Int(1280, 720);
-            deathPanel.themeStyleSheet = Resources.Load<ThemeStyleSheet>("PetDebugTheme");
-            deathDocument.panelSettings = deathPanel;
+            hudPanel.sortingOrder = 200;
+            hudPanel.scaleMode = PanelScaleMode.ScaleWithScreenSize;
+            hudPanel.referenceResolution = new Vector2Int(1280, 720);
+            hudPanel.themeStyleSheet = Resources.Load<ThemeStyleSheet>("PetDebugTheme");
+            hudDocument.panelSettings = hudPanel;
 
             deathOverlay = new VisualElement { pickingMode = PickingMode.Ignore };
             deathOverlay.style.position = Position.Absolute;
@@ -404,8 +404,8 @@ public class S_FirstPersonController : MonoBehaviour
 
             // The overlay starts hidden. Die shows it and Respawn hides it.
             deathOverlay.style.display = DisplayStyle.None;
-            deathDocument.rootVisualElement.pickingMode = PickingMode.Ignore;
-            deathDocument.rootVisualElement.Add(deathOverlay);
+            hudDocument.rootVisualElement.pickingMode = PickingMode.Ignore;
+            hudDocument.rootVisualElement.Add(deathOverlay);
 
             interactionLabel = new Label { pickingMode = PickingMode.Ignore };
             interactionLabel.style.position = Position.Absolute;
@@ -421,7 +421,7 @@ public class S_FirstPersonController : MonoBehaviour
             interactionLabel.style.borderTopLeftRadius = interactionLabel.style.borderTopRightRadius =
                 interactionLabel.style.borderBottomLeftRadius = interactionLabel.style.borderBottomRightRadius = 6;
             interactionLabel.style.display = DisplayStyle.None;
-            deathDocument.rootVisualElement.Add(interactionLabel);
+            hudDocument.rootVisualElement.Add(interactionLabel);
         }
     }
 
@@ -431,10 +431,10 @@ public class S_FirstPersonController : MonoBehaviour
             instance = null;
         // The panel settings asset is created at runtime, so it is destroyed here along with the
         // HUD object.
-        if (deathDocument != null)
-            Destroy(deathDocument.gameObject);
-        if (deathPanel != null)
-            Destroy(deathPanel);
+        if (hudDocument != null)
+            Destroy(hudDocument.gameObject);
+        if (hudPanel != null)
+            Destroy(hudPanel);
     }
 
     private void HandleMovement(Keyboard keyboard)
