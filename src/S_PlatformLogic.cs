@@ -673,11 +673,11 @@ public class S_PlatformLogic : MonoBehaviour
         // controller only touches don't count as hits. It is never thinner than 0.05.
         float castRadius = Mathf.Max(0.05f, radius - body.skinWidth * lossyScale);
         // Both points are lifted 0.08 so the capsule clears the floor it stands on.
-        Vector3 bottom = from + Vector3.up * 0.08f + Vector3.up * (height * 0.5f - radius);
-        Vector3 top = from + Vector3.up * 0.08f - Vector3.up * (height * 0.5f - radius);
+        Vector3 top = from + Vector3.up * 0.08f + Vector3.up * (height * 0.5f - radius);
+        Vector3 bottom = from + Vector3.up * 0.08f - Vector3.up * (height * 0.5f - radius);
         Vector3 delta = to - from;
         float distance = delta.magnitude;
-        foreach (RaycastHit hit in Physics.CapsuleCastAll(bottom, top, castRadius,
+        foreach (RaycastHit hit in Physics.CapsuleCastAll(top, bottom, castRadius,
             delta.normalized, distance, refugeObstacleLayers,
             QueryTriggerInteraction.Ignore))
         {
@@ -689,7 +689,7 @@ public class S_PlatformLogic : MonoBehaviour
         }
         // The sweep doesn't report colliders already overlapping the end pose, so the destination
         // is checked separately.
-        foreach (Collider collider in Physics.OverlapCapsule(bottom + delta, top + delta,
+        foreach (Collider collider in Physics.OverlapCapsule(top + delta, bottom + delta,
             castRadius, refugeObstacleLayers, QueryTriggerInteraction.Ignore))
         {
             if (!collider.transform.IsChildOf(player.transform))
