@@ -29,7 +29,7 @@ public class S_FirstPersonController : MonoBehaviour
     [Header("Interaction (E)")]
     [SerializeField, Min(0.1f)] private float interactionDistance = 3f;
     [Tooltip("Solid layers that block sight of buttons. Interactable is always queried separately.")]
-    [SerializeField] private LayerMask interactionBlockingLayers = ~(1 << 2);
+    [SerializeField] private LayerMask interactionBlockingLayers = Physics.DefaultRaycastLayers;
     private int interactableMask;
     private Label interactionLabel;
     private Label objectiveLabel;

@@ -20,7 +20,7 @@ public class S_PlatformLogic : MonoBehaviour
     [SerializeField, Min(0.1f)] private float refugeReactionTime = 0.35f;
     [Tooltip("Usa solo esta fraccion del alcance caminando para dejar margen al jugador.")]
     [SerializeField, Range(0.25f, 0.9f)] private float refugeWalkingBudget = 0.75f;
-    [SerializeField] private LayerMask refugeObstacleLayers = ~(1 << 2);
+    [SerializeField] private LayerMask refugeObstacleLayers = Physics.DefaultRaycastLayers;
     [SerializeField, Min(0f)] private float safetyMargin = 0.35f;
     [SerializeField] private Color attackWarningColor = new Color(1f, 0.2f, 0.05f);
     [SerializeField] private Color safeLaneColor = new Color(0.15f, 0.8f, 0.35f);
