@@ -702,9 +702,9 @@ public class S_Platform : MonoBehaviour
         UpdateSteamMaterial(material);
     }
 
-    private void UpdateSteamMaterial(Material steamMaterial)
+    private void UpdateSteamMaterial(Material material)
     {
-        if (steamMaterial == null)
+        if (material == null)
         {
             return;
         }
@@ -713,24 +713,24 @@ public class S_Platform : MonoBehaviour
         tint.a = steamAlpha;
         Texture texture = steamTexture != null ? steamTexture : Texture2D.whiteTexture;
 
-        if (steamMaterial.HasProperty("_BaseColor"))
+        if (material.HasProperty("_BaseColor"))
         {
-            steamMaterial.SetColor("_BaseColor", tint);
+            material.SetColor("_BaseColor", tint);
         }
 
-        if (steamMaterial.HasProperty("_Color"))
+        if (material.HasProperty("_Color"))
         {
-            steamMaterial.SetColor("_Color", tint);
+            material.SetColor("_Color", tint);
         }
 
-        if (steamMaterial.HasProperty("_BaseMap"))
+        if (material.HasProperty("_BaseMap"))
         {
-            steamMaterial.SetTexture("_BaseMap", texture);
+            material.SetTexture("_BaseMap", texture);
         }
 
-        if (steamMaterial.HasProperty("_MainTex"))
+        if (material.HasProperty("_MainTex"))
         {
-            steamMaterial.SetTexture("_MainTex", texture);
+            material.SetTexture("_MainTex", texture);
         }
     }
 
