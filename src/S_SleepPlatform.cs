@@ -223,12 +223,12 @@ public sealed class S_SpearDamage : MonoBehaviour
         body.useGravity = false;
         body.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
 
-        BoxCollider addedHitbox = GetComponent<BoxCollider>();
+        BoxCollider hitbox = GetComponent<BoxCollider>();
         // A hitbox serialized from an earlier setup but no longer the current one is switched off.
-        if (damageHitbox != null && damageHitbox != addedHitbox) damageHitbox.enabled = false;
-        if (addedHitbox == null)
+        if (damageHitbox != null && damageHitbox != hitbox) damageHitbox.enabled = false;
+        if (hitbox == null)
         {
-            addedHitbox = gameObject.AddComponent<BoxCollider>();
+            hitbox = gameObject.AddComponent<BoxCollider>();
             bool found = false;
             Bounds bounds = new Bounds(Vector3.zero, Vector3.one * 0.2f);
             foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
@@ -249,17 +249,17 @@ public sealed class S_SpearDamage : MonoBehaviour
                     else bounds.Encapsulate(transformed);
                 }
             }
-            addedHitbox.center = bounds.center;
-            addedHitbox.size = bounds.size;
+            hitbox.center = bounds.center;
+            hitbox.size = bounds.size;
         }
         // Re-cached when the hitbox changes, so widening always starts from that collider's
         // unwidened size.
-        if (!originalBoundsCached || damageHitbox != addedHitbox)
+        if (!originalBoundsCached || damageHitbox != hitbox)
         {
-            originalColliderBounds = new Bounds(addedHitbox.center, addedHitbox.size);
+            originalColliderBounds = new Bounds(hitbox.center, hitbox.size);
             originalBoundsCached = true;
         }
-        damageHitbox = addedHitbox;
+        damageHitbox = hitbox;
         // Every other collider is off, so the trigger alone reports contacts.
         foreach (Collider collider in GetComponentsInChildren<Collider>(true)) if (collider != damageHitbox) collider.enabled = false;
         RefreshHitboxSize();
