@@ -182,7 +182,7 @@ public sealed class PetController : MonoBehaviour
         SubscribeToLogic();
         // A null seed lets the logic pick its own seed. randomSeed is only used when useRandomSeed
         // is set.
-        pet.Initialize(settings, useRandomSeed ? randomSeed : (int?)null);
+        pet.Initialize(settings, useRandomSeed ? randomSeed : null);
         RefreshFeedback(force: true);
     }
 

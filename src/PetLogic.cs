@@ -88,11 +88,11 @@ public sealed class PetLogic
     [NonSerialized] private Settings pendingSettings;
     [NonSerialized] private int? pendingSeed;
 
-    public Need? ActiveNeed => hasActiveNeed ? currentNeed : (Need?)null;
-    public CareAction? ActiveAction => hasActiveActivity ? activeAction : (CareAction?)null;
-    public int? ActiveActivityId => hasActiveActivity ? activeActivityId : (int?)null;
+    public Need? ActiveNeed => hasActiveNeed ? currentNeed : null;
+    public CareAction? ActiveAction => hasActiveActivity ? activeAction : null;
+    public int? ActiveActivityId => hasActiveActivity ? activeActivityId : null;
     public string ActiveMiniGameId => hasActiveActivity ? activeMiniGameId : null;
-    public AngerReason? LastAngerReason => hasAngerReason ? lastAngerReason : (AngerReason?)null;
+    public AngerReason? LastAngerReason => hasAngerReason ? lastAngerReason : null;
     public bool IsInitialized => settings != null;
 
     public Settings GetSettingsSnapshot() => settings != null ? CopySettings(settings) : null;
