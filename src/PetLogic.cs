@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Plain, UI-independent checked-in pet behavior logic.</summary>
+/// <summary>Plain, UI-independent pet behavior logic.</summary>
 [Serializable]
 public sealed class PetLogic
 {
