@@ -43,7 +43,7 @@ public sealed class S_SleepPlatform : MonoBehaviour
             // Names must match exactly; with duplicate names the last one visited wins.
             if (candidate.name == "Switch Height") heightMarker = candidate;
             else if (candidate.name == "Switch") switchObject = candidate;
-            else for (int i = 0; i < 4; i++) if (candidate.name == "SwitchPosition" + (i + 1)) positions[i] = candidate;
+            else for (int i = 0; i < positions.Length; i++) if (candidate.name == "SwitchPosition" + (i + 1)) positions[i] = candidate;
         }
         // Missing slots do not stop setup here but leave IsReady false.
         if (heightMarker == null || switchObject == null) return false;
@@ -126,7 +126,7 @@ public sealed class S_SleepPlatform : MonoBehaviour
     public void RevealSwitch(int side, S_PetSleepMiniGame owner)
     {
         // Out-of-range sides are clamped to the nearest of the four slots.
-        Transform slot = positions[Mathf.Clamp(side, 0, 3)];
+        Transform slot = positions[Mathf.Clamp(side, 0, positions.Length - 1)];
         switchObject.SetPositionAndRotation(slot.position, slot.rotation);
         button.BindLightMiniGame(owner);
         switchObject.gameObject.SetActive(true);
