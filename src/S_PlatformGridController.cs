@@ -266,9 +266,8 @@ public class S_PlatformGridController : MonoBehaviour
             return generatedContainer;
         }
 
-        Transform container = transform.Find(generatedContainerName);
-        generatedContainer = container;
-        return container;
+        generatedContainer = transform.Find(generatedContainerName);
+        return generatedContainer;
     }
 
     /// <summary>
