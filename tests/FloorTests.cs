@@ -7,7 +7,7 @@ using UnityEngine.Rendering.Universal;
 using Xunit;
 using static GDT_Utils;
 
-/// <summary>Jobs 12-16 and 18: retaliation waves, floor routines, platforms, grid, atmosphere, helpers.</summary>
+/// <summary>Retaliation waves, floor routines, platforms, grid, atmosphere and helpers.</summary>
 public class FloorTests
 {
     static readonly Color Warning = new Color(1f, 0.2f, 0.05f), Refuge = new Color(0.15f, 0.8f, 0.35f);
@@ -34,7 +34,7 @@ public class FloorTests
         return rises;
     }
 
-    // Job 12
+    // Retaliation spear waves
     [Fact]
     public void WrongCareAngersThePetAndItsWavesWarnFireAndDemandARefuge()
     {
@@ -123,7 +123,7 @@ public class FloorTests
         Assert.Single(Game.Log, l => l.StartsWith("Warning") && l.Contains("refugio vecino"));
     }
 
-    // Job 13
+    // Platform test routines
     [Fact]
     public void TestRoutinesSweepSpearsRowByRowAndRaiseTheAlarmWhenThePathLeavesThePlayer()
     {
@@ -175,7 +175,7 @@ public class FloorTests
         Assert.False(floor.TryCreatePlayPath(null, out _));
     }
 
-    // Job 14
+    // Platform
     [Fact]
     public void PlatformLightsUpAndLaunchesItsSpearWithSteamAndSound()
     {
@@ -289,7 +289,7 @@ public class FloorTests
         Assert.Equal("Universal Render Pipeline/Particles/Unlit", used.shader.name);
     }
 
-    // Job 15
+    // Grid
     [Fact]
     public void GridGeneratesTwentyFivePlatformsFromThePrefabAndLooksThemUp()
     {
@@ -335,7 +335,7 @@ public class FloorTests
         Assert.Contains(Game.Log, l => l.StartsWith("Error") && l.Contains("no encuentra el contenedor"));
     }
 
-    // Job 16
+    // Atmosphere and light switch
     [Fact]
     public void TheAtmosphereEasesTowardTheAngryMoodOnARuntimeProfile()
     {
@@ -412,7 +412,7 @@ public class FloorTests
         Assert.Equal(0f, overlay.weight);
     }
 
-    // Job 18
+    // GDT_Utils helpers
     [Fact]
     public void UtilsIntersectRoundSearchInterpolateAndShuffle()
     {

@@ -8,7 +8,7 @@ using Need = PetLogic.Need;
 using FeedPhase = S_PetFeedMiniGame.FeedPhase;
 using SleepPhase = S_PetSleepMiniGame.SleepPhase;
 
-/// <summary>The feed, play and sleep minigames (jobs 9-11): the care button, F2, then the player's moves.</summary>
+/// <summary>The feed, play and sleep minigames: the care button, F2, then the player's moves.</summary>
 public class MiniGameTests
 {
     static S_PetFeedMiniGame Feed => UnityEngine.Object.FindFirstObjectByType<S_PetFeedMiniGame>();

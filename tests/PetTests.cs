@@ -7,7 +7,7 @@ using Need = PetLogic.Need;
 using Result = PetLogic.ActivityResult;
 using State = PetLogic.State;
 
-/// <summary>The pet's jobs (cycle, care action, activity result, debug panel) and PetLogic's rules.</summary>
+/// <summary>The pet's cycle, care actions, activity results and debug panel, and PetLogic's rules.</summary>
 public class PetTests
 {
     static void Shows(params string[] texts) { string screen = Game.Screen; foreach (string text in texts) Assert.Contains(text, screen); }

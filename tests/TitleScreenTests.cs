@@ -2,8 +2,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One test a job of the design, each through the demo scene as the example runs it.</summary>
-public class JobTests
+/// <summary>The title screen, through the menu scene as the example runs it.</summary>
+public class TitleScreenTests
 {
     [Fact]
     public void TitleScreenSpaceLoadsTheDemoAndAnUnknownSceneStays()
